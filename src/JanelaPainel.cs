@@ -265,8 +265,8 @@ internal sealed class JanelaPainel : Form
         // at the sidebar's foot as the window resizes.
         ajuda.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
         lateral.Controls.Add(ajuda);
-        ajuda.Top = Height - 130;
         Controls.Add(lateral);
+        ajuda.Top = Height - 130;
     }
     /// <summary>
     /// Reuses the shared VisualDesktop button and then recolours it to the header's dark blue, with
@@ -340,13 +340,13 @@ internal sealed class JanelaPainel : Form
         return botao;
     }
     /// <summary>
-    /// Moves the items rather than copying them. Adding an item to another ToolStrip takes it out
-    /// of its old collection, so taking index 0 each time empties the source and ends the loop.
+    /// Moves the items rather than copying them. Each item is taken out of its old collection
+    /// before it is added, so taking index 0 each time empties the source and ends the loop.
     /// </summary>
     private ContextMenuStrip CriarMenuLateral(ToolStripMenuItem origem)
     {
         ContextMenuStrip menu = new();
-        while (origem.DropDownItems.Count > 0) menu.Items.Add(origem.DropDownItems[0]);
+        while (origem.DropDownItems.Count > 0) { ToolStripItem item = origem.DropDownItems[0]; origem.DropDownItems.RemoveAt(0); menu.Items.Add(item); }
         VisualDesktop.Menu(menu);
         return menu;
     }

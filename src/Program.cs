@@ -15,7 +15,9 @@ using System.Drawing;
 using System.Drawing.Printing;
 using System.IO;
 using System.Net;
+using System.Text;
 using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 internal sealed class Janela : Form {
@@ -195,5 +197,50 @@ internal sealed class Janela : Form {
         string[] itens = new string[linhas.Count];
         for (int i = 0; i < linhas.Count; i++) itens[i] = Convert.ToString(linhas[i]);
         RenderizadorCupom.Imprimir((string)c["impressora"], papel, copias, (string)job["titulo"], itens, render.ContainsKey("fonte") ? Convert.ToString(render["fonte"]) : "Consolas", render.ContainsKey("peso") ? Convert.ToInt32(render["peso"]) : 400, render.ContainsKey("traco") ? Convert.ToString(render["traco"]) : "normal", render.ContainsKey("imagem") && Convert.ToBoolean(render["imagem"]), render.ContainsKey("logo") ? Convert.ToString(render["logo"]) : null, c.ContainsKey("coleta_qr") ? Convert.ToString(c["coleta_qr"]) : null, c.ContainsKey("cardapio_qr") ? Convert.ToString(c["cardapio_qr"]) : null, c.ContainsKey("cliente_qr") ? Convert.ToString(c["cliente_qr"]) : null);
+    }
+}
+
+/// <summary>
+/// Starts the printing station and keeps its files (conexao.dat, pendente.dat) as JSON objects in
+/// Pasta. It also holds the address rule and the JSON requests to the shop's server.
+/// </summary>
+internal static class Programa {
+    /// <summary>The limit lets through a job whose logo holds up to 6,000,000 characters.</summary>
+    internal static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+    internal static string Pasta { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PizzariaImpressao"); } }
+
+    [STAThread]
+    static void Main(string[] args) {
+        Application.EnableVisualStyles();
+        Application.Run(new Janela(Array.IndexOf(args, "--oculto") >= 0));
+    }
+    /// <summary>null when the file doesn't exist; a damaged file throws.</summary>
+    internal static Dictionary<string, object> Ler(string nome) {
+        string caminho = Path.Combine(Pasta, nome);
+        return File.Exists(caminho) ? Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(caminho)) : null;
+    }
+    internal static void Gravar(string nome, Dictionary<string, object> dados) {
+        Directory.CreateDirectory(Pasta);
+        File.WriteAllText(Path.Combine(Pasta, nome), Json.Serialize(dados));
+    }
+    internal static Dictionary<string, object> Objeto(object valor) { return (Dictionary<string, object>)valor; }
+    /// <summary>An absolute https address, or http on this computer only.</summary>
+    internal static bool UrlValida(string url) {
+        Uri uri;
+        return Uri.TryCreate(url, UriKind.Absolute, out uri) && (uri.Scheme == Uri.UriSchemeHttps || (uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback));
+    }
+    /// <summary>
+    /// Posts corpo as JSON and returns the reply's object. An HTTP error status surfaces as the
+    /// WebException whose Response holds that status.
+    /// </summary>
+    internal static async Task<Dictionary<string, object>> Post(string url, string token, object corpo) {
+        HttpWebRequest pedido = (HttpWebRequest)WebRequest.Create(url);
+        pedido.Method = "POST"; pedido.ContentType = "application/json; charset=utf-8";
+        if (token != null) pedido.Headers[HttpRequestHeader.Authorization] = "Bearer " + token;
+        byte[] dados = Encoding.UTF8.GetBytes(Json.Serialize(corpo));
+        using (Stream envio = await pedido.GetRequestStreamAsync()) await envio.WriteAsync(dados, 0, dados.Length);
+        using (WebResponse resposta = await pedido.GetResponseAsync())
+        using (StreamReader leitor = new StreamReader(resposta.GetResponseStream(), Encoding.UTF8))
+            return Json.Deserialize<Dictionary<string, object>>(await leitor.ReadToEndAsync());
     }
 }

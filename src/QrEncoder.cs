@@ -32,10 +32,9 @@ public static class QrEncoder
         // One character can take several UTF-8 bytes, so the encoded byte count is checked
         // separately from the character count.
         if (dados.Length > 2048) throw new InvalidDataException("URL de coleta muito grande.");
-        var seg = new List<QrSegment> { QrSegment.MakeBytes(dados) };
         // Builds one byte-mode segment with medium error correction, allowing versions 1 to 40,
-        // automatic mask selection (-1) and no boosting of the correction level.
-        return QrCode.EncodeSegments(seg, QrCode.Ecc.Medium, 1, 40, -1, false);
+        // automatic mask selection and no boosting of the correction level.
+        return QrCode.EncodeBinary(dados, QrCode.Ecc.Medium, false);
     }
 
     /// <summary>Gera bitmap em 203dpi com silêncio de 4 módulos. 4px em 203dpi ≈ 0,5mm.</summary>
