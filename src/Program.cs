@@ -82,9 +82,10 @@ internal sealed class Janela : Form {
         if (config == null) Atualizar("Aguardando código de conexão.");
     }
     /// <summary>
-    /// Turns the form into a borderless child control that fills destino.
+    /// Turns the form into a borderless child control that fills destino. Once placed there it is
+    /// shown on purpose, so a hidden start no longer hides it.
     /// </summary>
-    internal void Incorporar(Control destino) { TopLevel = false; FormBorderStyle = FormBorderStyle.None; ShowInTaskbar = false; Dock = DockStyle.Fill; destino.Controls.Add(this); Show(); BringToFront(); }
+    internal void Incorporar(Control destino) { oculto = false; TopLevel = false; FormBorderStyle = FormBorderStyle.None; ShowInTaskbar = false; Dock = DockStyle.Fill; destino.Controls.Add(this); Show(); BringToFront(); }
     private void Abrir() { Show(); WindowState = FormWindowState.Normal; Activate(); }
     private void Atualizar(string texto) { status.Text = texto; }
     private async System.Threading.Tasks.Task Vincular() {

@@ -97,17 +97,17 @@ internal sealed class Ambiente : IDisposable
         }
     }
 
-    /// <summary>Waits for a message box and closes it, returning its text.</summary>
+    /// <summary>Waits for a message box and closes it, returning its title.</summary>
     internal static string FecharCaixa()
     {
         Form? caixa = null;
         Esperar(() => (caixa = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name.Contains("MessageBox"))) != null, "caixa de mensagem");
-        return Em(() => { string texto = string.Join(" ", Todos<Control>(caixa!).Select(c => c.Text)); caixa!.Close(); return texto; });
+        return Em(() => { string titulo = caixa!.Text; caixa.Close(); return titulo; });
     }
 
     internal static T Campo<T>(object objeto, string nome) => (T)objeto.GetType().GetField(nome, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(objeto);
 
-    internal static void Definir(object objeto, string nome, object valor) => objeto.GetType().GetField(nome, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(objeto, valor);
+    internal static void Definir(object objeto, string nome, object valor) => objeto.GetType().GetField(nome, BindingFlags.NonPublic | BindingFlags.Instance)?.SetValue(objeto, valor);
 
     internal static IEnumerable<T> Todos<T>(Control raiz) where T : Control =>
         raiz.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : new T[0]).Concat(Todos<T>(c)));

@@ -62,7 +62,7 @@ namespace Microsoft.Web.WebView2.Core
     {
         private readonly WinForms.WebView2 controle;
         private readonly List<string> historico = new List<string>();
-        private int atual = -1;
+        private int atual = -1, cargas;
 
         internal CoreWebView2(WinForms.WebView2 controle) { this.controle = controle; }
 
@@ -118,8 +118,10 @@ namespace Microsoft.Web.WebView2.Core
             Carregar(uri);
         }
 
+        /// <summary>A newer navigation supersedes one still loading, whose result is dropped.</summary>
         private async void Carregar(string uri)
         {
+            int carga = ++cargas;
             bool sucesso = false;
             string texto = "";
             try
@@ -138,6 +140,7 @@ namespace Microsoft.Web.WebView2.Core
                 }
             }
             catch (Exception e) { texto = e.Message; }
+            if (carga != cargas) return;
             controle.Mostrar(uri, Regex.Replace(WebUtility.HtmlDecode(texto), @"\s+", " ").Trim());
             NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = sucesso });
         }
