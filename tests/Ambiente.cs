@@ -71,6 +71,7 @@ internal sealed class Ambiente : IDisposable
             }
         });
         Servidor.Parar();
+        if (Directory.Exists(Pasta)) Directory.Delete(Pasta, true);
     }
 
     internal static T Em<T>(Func<T> acao)
