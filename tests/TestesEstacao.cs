@@ -83,8 +83,8 @@ public sealed class TestesEstacao : IDisposable
         Esperar(() => a.Confirmacoes().Length == 2, "duas confirmações");
         Assert.Equal(new[] { "enviada-1-texto.json", "enviada-2-raster.json" }, a.Confirmacoes());
         Assert.Equal("[\"Cozinha\"]", a.Servidor.Impressoras);
+        EsperarStatus(janela, "Comanda enviada à fila do Windows.");
         Assert.False(File.Exists(Pendente));
-        Assert.Equal("Comanda enviada à fila do Windows.", Status(janela));
     }
 
     [Fact]
@@ -95,7 +95,7 @@ public sealed class TestesEstacao : IDisposable
         Janela janela = Conectada();
         Esperar(() => a.Confirmacoes().Length == 2, "duas confirmações");
         Assert.Equal(new[] { "revisar-1-papel.json", "revisar-2-copias.json" }, a.Confirmacoes());
-        Assert.StartsWith("Comanda precisa de revisão", Status(janela));
+        EsperarStatus(janela, "Comanda precisa de revisão");
     }
 
     [Fact]
@@ -110,6 +110,7 @@ public sealed class TestesEstacao : IDisposable
         Janela janela = Abrir();
         Esperar(() => a.Confirmacoes().Length == 1, "confirmação do pendente");
         Assert.Equal("enviada-1-anterior.json", a.Confirmacoes()[0]);
+        EsperarStatus(janela, "Comanda enviada à fila do Windows.");
         Assert.Equal(1, a.Servidor.UltimoId);
         Assert.False(File.Exists(Pendente));
         Esperar(() => a.Confirmacoes().Length == 2, "o novo, no tique seguinte");
@@ -121,6 +122,7 @@ public sealed class TestesEstacao : IDisposable
         a.Trabalho("unico");
         Janela janela = Conectada();
         Esperar(() => a.Confirmacoes().Length == 1, "primeira confirmação");
+        EsperarStatus(janela, "Comanda enviada à fila do Windows.");
         Em(() => Campo<Timer>(janela, "timer").Stop());
         foreach (int id in new[] { 1, 99 })
         {
