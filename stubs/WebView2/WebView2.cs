@@ -118,10 +118,14 @@ namespace Microsoft.Web.WebView2.Core
             Carregar(uri);
         }
 
-        /// <summary>A newer navigation supersedes one still loading, whose result is dropped.</summary>
+        /// <summary>
+        /// Loads after Navigate has returned, as the real control does. A newer navigation
+        /// supersedes one still loading, whose result is dropped.
+        /// </summary>
         private async void Carregar(string uri)
         {
             int carga = ++cargas;
+            await Task.Yield();
             bool sucesso = false;
             string texto = "";
             try
