@@ -515,6 +515,7 @@ internal sealed class JanelaPainel : Form
     private void Navegar(string caminho) { if (web.CoreWebView2 != null && PainelLoja.UrlValida(servidor)) { paginaLocal.Visible = false; web.Visible = true; web.CoreWebView2.Navigate(servidor.TrimEnd('/') + caminho); } }
     private void AbrirImpressao()
     {
+        Restaurar();
         MostrarImpressao();
     }
     /// <summary>

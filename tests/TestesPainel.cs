@@ -133,9 +133,9 @@ public sealed class TestesPainel : IDisposable
         a.Trabalho("painel");
         Esperar(() => a.Confirmacoes().Length == 1, "trabalho impresso");
         Assert.Equal("enviada-1-painel.json", a.Confirmacoes()[0]);
-        Em(() => Botao(painel, "Pedidos").PerformClick());
+        Em(() => { Botao(painel, "Pedidos").PerformClick(); painel.Close(); });
         Em(() => Clicar(Bandeja(painel), "Impressão e estação"));
-        Assert.True(Em(() => estacao.Visible && Campo<Panel>(painel, "paginaLocal").Visible));
+        Assert.True(Em(() => painel.Visible && estacao.Visible && Campo<Panel>(painel, "paginaLocal").Visible));
     }
 
     [Fact]
