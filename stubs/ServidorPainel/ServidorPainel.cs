@@ -21,9 +21,11 @@ public sealed class ServidorPainel
     private readonly HttpListener ouvinte = new HttpListener();
     private readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
     private readonly string fila;
-    /// <summary>Jobs handed out, by id: the file and its reservation; a confirmed one is removed.</summary>
+    /// <summary>
+    /// Jobs handed out, by id: the file and its reservation. A confirmed one is removed, and its file
+    /// has left the queue.
+    /// </summary>
     private readonly Dictionary<int, string[]> entregues = new Dictionary<int, string[]>();
-    private readonly HashSet<string> arquivosEntregues = new HashSet<string>();
     private readonly object trava = new object();
     private string token;
 
@@ -116,13 +118,12 @@ public sealed class ServidorPainel
         string lista = json.Serialize(corpo.ContainsKey("impressoras") ? corpo["impressoras"] : null);
         if (lista != Impressoras) Console.WriteLine("Impressoras: " + (Impressoras = lista));
         string arquivo = new DirectoryInfo(fila).GetFiles("*.json").OrderBy(f => f.LastWriteTimeUtc).ThenBy(f => f.Name)
-            .Select(f => f.FullName).FirstOrDefault(f => !arquivosEntregues.Contains(f));
+            .Select(f => f.FullName).FirstOrDefault(f => !entregues.Values.Any(t => t[0] == f));
         if (arquivo == null) { Enviar(contexto, 200, new { trabalho = (object)null }); return; }
         var trabalho = (Dictionary<string, object>)json.DeserializeObject(File.ReadAllText(arquivo, Encoding.UTF8));
         int id = ++UltimoId;
         string reserva = Aleatorio();
         entregues[id] = new[] { arquivo, reserva };
-        arquivosEntregues.Add(arquivo);
         Console.WriteLine("Trabalho " + id + " entregue: " + Path.GetFileName(arquivo));
         Enviar(contexto, 200, new { trabalho = new { id, reserva, titulo = trabalho["titulo"], linhas = trabalho["linhas"], configuracao = trabalho["configuracao"] } });
     }
