@@ -175,7 +175,7 @@ internal sealed class JanelaPainel : Form
         abrirPainel.Font = new Font("Segoe UI", 10f, FontStyle.Bold);
         menuBandeja.Items.Add("Abrir pedidos", VisualDesktop.Simbolo("orders", Color.WhiteSmoke), (_, _) => { Restaurar(); Navegar("/pedidos"); });
         menuBandeja.Items.Add("Impressão e estação", VisualDesktop.Simbolo("printer", Color.WhiteSmoke), (_, _) => AbrirImpressao());
-        menuBandeja.Items.Add("Atendimento WhatsApp", VisualDesktop.Simbolo("whatsapp", Color.WhiteSmoke), (_, _) => Navegar("/whatsapp"));
+        menuBandeja.Items.Add("Atendimento WhatsApp", VisualDesktop.Simbolo("whatsapp", Color.WhiteSmoke), (_, _) => { Restaurar(); Navegar("/whatsapp"); });
         menuBandeja.Items.Add(new ToolStripSeparator());
         menuBandeja.Items.Add("Sair e parar o aplicativo", VisualDesktop.Simbolo("exit", Color.WhiteSmoke), (_, _) => Encerrar());
         VisualDesktop.Menu(menuBandeja);

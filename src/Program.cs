@@ -75,11 +75,11 @@ internal sealed class Janela : Form {
         try {
             config = Programa.Ler("conexao.dat");
             if (config != null) endereco.Text = (string)config["url"];
+            else Atualizar("Aguardando código de conexão.");
         } catch { Atualizar("Não foi possível abrir a conexão salva. Gere um novo código no painel."); }
         // Ticks run on the UI thread every 4000 ms. Buscar returns at once while unpaired or busy,
         // so slow requests never overlap.
         timer.Interval = 4000; timer.Tick += async (s, e) => await Buscar(); timer.Start();
-        if (config == null) Atualizar("Aguardando código de conexão.");
     }
     /// <summary>
     /// Turns the form into a borderless child control that fills destino. Once placed there it is

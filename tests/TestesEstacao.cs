@@ -43,6 +43,10 @@ public sealed class TestesEstacao : IDisposable
         Janela comConexao = Abrir(true);
         Esperar(() => !comConexao.Visible, "janela oculta");
         Assert.Equal(a.Url, Em(() => Campo<TextBox>(comConexao, "endereco").Text));
+        File.WriteAllText(Path.Combine(Programa.Pasta, "conexao.dat"), "{quebrado");
+        Janela danificada = Abrir(true);
+        Esperar(() => danificada.Visible && danificada.Created, "janela visível");
+        Assert.Equal("Não foi possível abrir a conexão salva. Gere um novo código no painel.", Status(danificada));
     }
 
     [Fact]

@@ -88,6 +88,9 @@ public sealed class TestesPainel : IDisposable
         Em(() => Botao(painel, "Ajuda e suporte").PerformClick());
         Assert.True(Em(() => Campo<Panel>(painel, "paginaLocal").Visible));
         Ir(() => Botao(painel, "Abrir ajuda e suporte").PerformClick(), "/sistema/suporte");
+        Em(() => painel.Close());
+        Ir(() => Clicar(Bandeja(painel), "Atendimento WhatsApp"), "/whatsapp");
+        Assert.True(Em(() => painel.Visible));
     }
 
     [Fact]
