@@ -181,9 +181,9 @@ internal sealed class JanelaPainel : Form
         VisualDesktop.Menu(menuBandeja);
         bandeja.ContextMenuStrip = menuBandeja;
         bandeja.DoubleClick += (_, _) => Restaurar();
-        // Opens the last notification's stored address when the balloon is clicked. Nothing
-        // happens before the browser exists or when no address was set.
-        bandeja.BalloonTipClicked += (_, _) => { Restaurar(); if (destinoAviso != "" && web.CoreWebView2 != null) web.CoreWebView2.Navigate(destinoAviso); };
+        // Opens the last notification's stored address when the balloon is clicked, in front of
+        // any local page. Nothing happens before the browser exists or when no address was set.
+        bandeja.BalloonTipClicked += (_, _) => { Restaurar(); if (destinoAviso != "" && web.CoreWebView2 != null) { paginaLocal.Visible = false; web.Visible = true; web.CoreWebView2.Navigate(destinoAviso); } };
         FormClosing += (_, e) =>
         {
             // Closing with the window's own close button hides it to the tray and cancels the
@@ -266,7 +266,7 @@ internal sealed class JanelaPainel : Form
         ajuda.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
         lateral.Controls.Add(ajuda);
         Controls.Add(lateral);
-        ajuda.Top = Height - 130;
+        ajuda.Top = lateral.Height - 130;
     }
     /// <summary>
     /// Reuses the shared VisualDesktop button and then recolours it to the header's dark blue, with
@@ -503,14 +503,17 @@ internal sealed class JanelaPainel : Form
         impressao.Incorporar(area);
     }
     /// <summary>
-    /// Takes the printing station out of its current parent before clearing. Controls.Clear on
-    /// paginaLocal only removes its direct children, so without this step the kept instance would
-    /// stay attached to the old area.
+    /// Takes the printing station out of its current parent before clearing and disposing the old
+    /// page. Controls.Clear on paginaLocal only removes its direct children, so without this step
+    /// the kept instance would stay attached to the old area and be disposed with it.
     /// </summary>
     private void LimparPaginaLocal()
     {
         if (impressao != null && impressao.Parent != null) impressao.Parent.Controls.Remove(impressao);
+        Control[] antigos = new Control[paginaLocal.Controls.Count];
+        paginaLocal.Controls.CopyTo(antigos, 0);
         paginaLocal.Controls.Clear();
+        foreach (Control antigo in antigos) antigo.Dispose();
     }
     private void Navegar(string caminho) { if (web.CoreWebView2 != null && PainelLoja.UrlValida(servidor)) { paginaLocal.Visible = false; web.Visible = true; web.CoreWebView2.Navigate(servidor.TrimEnd('/') + caminho); } }
     private void AbrirImpressao()

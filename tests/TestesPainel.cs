@@ -106,8 +106,10 @@ public sealed class TestesPainel : IDisposable
         }
         Assert.Equal(new string('T', 60), Balao("pedidos", a.Url + "/pedidos"));
         Assert.Equal(240, Em(() => bandeja.BalloonTipText.Length));
+        Em(() => Botao(painel, "Ajuda e suporte").PerformClick());
         Em(() => typeof(NotifyIcon).GetMethod("OnBalloonTipClicked", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(bandeja, new object[] { EventArgs.Empty }));
         EsperarPagina(painel, "/pedidos");
+        Assert.True(Em(() => Campo<WebView2>(painel, "web").Visible));
         Assert.Equal("", Balao("desconhecida", a.Url + "/pedidos"));
         Assert.Equal("", Balao("totem", "https://fora.example/pedidos"));
         Em(() => Clicar(Menu(painel, 2), "Pedidos do Totem"));
