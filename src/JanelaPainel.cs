@@ -265,8 +265,8 @@ internal sealed class JanelaPainel : Form
         // at the sidebar's foot as the window resizes.
         ajuda.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
         lateral.Controls.Add(ajuda);
-        Controls.Add(lateral);
         ajuda.Top = lateral.Height - 130;
+        Controls.Add(lateral);
     }
     /// <summary>
     /// Reuses the shared VisualDesktop button and then recolours it to the header's dark blue, with
