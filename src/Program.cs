@@ -88,7 +88,7 @@ internal sealed class Janela : Form {
     internal void Incorporar(Control destino) { oculto = false; TopLevel = false; FormBorderStyle = FormBorderStyle.None; ShowInTaskbar = false; Dock = DockStyle.Fill; destino.Controls.Add(this); Show(); BringToFront(); }
     private void Abrir() { Show(); WindowState = FormWindowState.Normal; Activate(); }
     private void Atualizar(string texto) { status.Text = texto; }
-    private async System.Threading.Tasks.Task Vincular() {
+    private async Task Vincular() {
         if (ocupado) return;
         string u = endereco.Text.Trim().TrimEnd('/'), c = codigo.Text.Trim();
         if (!Programa.UrlValida(u)) { Atualizar("Use HTTPS. HTTP é permitido somente em localhost para teste."); return; }
@@ -121,7 +121,7 @@ internal sealed class Janela : Form {
             Atualizar("Instalado. A impressão iniciará automaticamente quando você entrar no Windows.");
         } catch { Atualizar("Não foi possível instalar. Feche outra cópia do programa e tente novamente."); }
     }
-    private async System.Threading.Tasks.Task Buscar() {
+    private async Task Buscar() {
         if (ocupado || config == null) return;
         ocupado = true; vincular.Enabled = false;
         try {
@@ -173,7 +173,7 @@ internal sealed class Janela : Form {
     /// Sends the saved reservation and status for the job. A 409 or 404 reply is treated as final,
     /// like success. Any other error is rethrown to Buscar and leaves the file for a retry.
     /// </summary>
-    private async System.Threading.Tasks.Task Confirmar(Dictionary<string, object> pendente) {
+    private async Task Confirmar(Dictionary<string, object> pendente) {
         try {
             await Programa.Post((string)config["url"] + "/api/v1/impressao-agente/" + pendente["id"] + "/confirmar", (string)config["token"], new { reserva = pendente["reserva"], status = pendente["status"] });
         } catch (WebException e) {
