@@ -24,7 +24,7 @@ public static class RenderizadorCupom
         // Installed families are compared case-insensitively, and any name that matches switches
         // to the caller's family.
         bool existe = false;
-        using (var instalada = new System.Drawing.Text.InstalledFontCollection())
+        using (var instalada = new InstalledFontCollection())
             foreach (FontFamily f in instalada.Families)
                 if (string.Equals(f.Name, familia, StringComparison.OrdinalIgnoreCase)) existe = true;
         string nome = existe ? familia : "Consolas";
