@@ -4,7 +4,6 @@
  * modules wide. An empty URL makes Gerar return null, which the renderer reads as no QR to print.
  */
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
